@@ -84,18 +84,17 @@ namespace SelraNia.ArchiveService
                             MoveToArchiveDBTime = new Time(timeStr);
                         }
                         MoveToArchiveDB(now);
-                        // Strictly more than one hour; this is checked only while archiving is
-                        // enabled, so the cache is never cleared when it is off.
-                        if ((now - LastResetCache).TotalHours > 1)
-                        {
-                            SelraNia.Common.Logging.Log.ServerLog.Info("Clear cache");
-                            SelraNia.Server.Data.Dashboard.SettingsModal.Modal.Clear();
-                            LastResetCache = now;
-                            // Nulling the times makes the next tick re-read both run times from
-                            // the freshly cleared settings.
-                            MoveToArchiveDBTime = null;
-                            MoveCloseItemsToArchiveFolderTime = null;
-                        }
+                    }
+                    // Strictly more than one hour, whether archiving is on or off.
+                    if ((now - LastResetCache).TotalHours > 1)
+                    {
+                        SelraNia.Common.Logging.Log.ServerLog.Info("Clear cache");
+                        SelraNia.Server.Data.Dashboard.SettingsModal.Modal.Clear();
+                        LastResetCache = now;
+                        // Nulling the times makes the next tick re-read both run times from
+                        // the freshly cleared settings.
+                        MoveToArchiveDBTime = null;
+                        MoveCloseItemsToArchiveFolderTime = null;
                     }
                 }
             }
@@ -150,13 +149,12 @@ namespace SelraNia.ArchiveService
                     {
                         int hour = -1;
                         int minute = -1;
-                        // A part that is not a whole number makes TryParse set 0, not -1, so
-                        // "ab:30" reads as 00:30 and counts as valid; only a value without exactly
-                        // one colon stays at -1.
-                        int.TryParse(splitTime[0], out hour);
-                        int.TryParse(splitTime[1], out minute);
-                        Hour = hour;
-                        Minute = minute;
+                        // A part that is not a whole number leaves both fields at -1.
+                        if (int.TryParse(splitTime[0], out hour) && int.TryParse(splitTime[1], out minute))
+                        {
+                            Hour = hour;
+                            Minute = minute;
+                        }
                     }
                 }
             }

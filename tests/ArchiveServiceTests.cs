@@ -96,5 +96,36 @@ namespace SelraNia.ArchiveService.Tests
             SettingsModal.Modal.Clear();
             Assert.False(SettingsModal.Modal.GetServerSettings("ArchiveEnabled", true));
         }
+
+        [Fact]
+        public void RunTime_IsValidOnlyForWholeHourColonMinute()
+        {
+            Type time = typeof(ArchiveService).GetNestedType("Time", BindingFlags.NonPublic);
+            Func<string, object> parse = text => Activator.CreateInstance(time, text);
+            Func<object, bool> isValid = value => (bool)time.GetMethod("IsValid").Invoke(value, null);
+
+            object halfPastEight = parse("8:30");
+            Assert.True(isValid(halfPastEight));
+            Assert.Equal(8, time.GetProperty("Hour").GetValue(halfPastEight));
+            Assert.Equal(30, time.GetProperty("Minute").GetValue(halfPastEight));
+            foreach (string text in new[] { "ab:30", "8:xx", "8:30:00", "" })
+                Assert.False(isValid(parse(text)), text);
+        }
+
+        [Fact]
+        public void HourlyReset_RereadsSettingsWhileArchivingIsOff()
+        {
+            Reset("false");
+            var service = new ArchiveService();
+            MethodInfo tick = typeof(ArchiveService).GetMethod("OnTimerElapsed", BindingFlags.NonPublic | BindingFlags.Instance);
+            tick.Invoke(service, null);
+
+            Sql("UPDATE ServerSettings SET Value = 'true' WHERE Name = 'ArchiveEnabled'");
+            typeof(ArchiveService).GetProperty("LastResetCache", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(service, DateTime.Now.AddHours(-2));
+            tick.Invoke(service, null);
+            tick.Invoke(service, null);
+
+            Assert.Equal("closed", Sql("SELECT GROUP_CONCAT(Title) FROM SelraNiaArchive.Items"));
+        }
     }
 }

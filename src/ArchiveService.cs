@@ -11,6 +11,8 @@ namespace SelraNia.ArchiveService
     {
         Time MoveToArchiveDBTime = null;
         Time MoveCloseItemsToArchiveFolderTime = null;
+        DateTime MoveToArchiveDBLastRun;
+        DateTime MoveCloseItemsToArchiveFolderLastRun;
         private System.ComponentModel.IContainer components = null;
         private System.Timers.Timer timer;
 
@@ -108,11 +110,12 @@ namespace SelraNia.ArchiveService
         {
             if (MoveToArchiveDBTime.IsValid())
             {
-                // Compares hour and minute only, so the archive runs on every tick that falls
-                // within the configured minute.
-                if (dateTime.Hour == MoveToArchiveDBTime.Hour && dateTime.Minute == MoveToArchiveDBTime.Minute)
+                // Compares hour and minute only; the last run's time keeps it to one run in the
+                // configured minute.
+                if (dateTime.Hour == MoveToArchiveDBTime.Hour && dateTime.Minute == MoveToArchiveDBTime.Minute && (dateTime - MoveToArchiveDBLastRun).TotalMinutes >= 1)
                 {
                     SelraNia.Server.Archive.ArchiveLogic.Modal.MoveToArchive();
+                    MoveToArchiveDBLastRun = dateTime;
                 }
             }
         }
@@ -121,9 +124,10 @@ namespace SelraNia.ArchiveService
         {
             if (MoveCloseItemsToArchiveFolderTime.IsValid())
             {
-                if (dateTime.Hour == MoveCloseItemsToArchiveFolderTime.Hour && dateTime.Minute == MoveCloseItemsToArchiveFolderTime.Minute)
+                if (dateTime.Hour == MoveCloseItemsToArchiveFolderTime.Hour && dateTime.Minute == MoveCloseItemsToArchiveFolderTime.Minute && (dateTime - MoveCloseItemsToArchiveFolderLastRun).TotalMinutes >= 1)
                 {
                     SelraNia.Server.Archive.ArchiveLogic.Modal.MoveCloseItemsToArchiveFolder();
+                    MoveCloseItemsToArchiveFolderLastRun = dateTime;
                 }
             }
         }

@@ -77,10 +77,14 @@ namespace SelraNia.ArchiveService.Tests
             var output = new StringBuilder();
             var service = Start("mono", Exe + " DEBUG", output);
             bool moved = WaitFor(() => Sql("SELECT COUNT(*) FROM Items WHERE Title = 'closed'").Equals(0L));
+            // Closed in the same minute, after the run: it waits for the next run.
+            Sql("INSERT INTO Items (Title, Folder, IsClosed) VALUES ('late', 'Inbox', 1)");
+            Thread.Sleep(1000);
             service.Kill();
             Assert.True(moved, output.ToString());
             Assert.Equal("closed", Sql("SELECT GROUP_CONCAT(Title) FROM SelraNiaArchive.Items"));
             Assert.Equal("Inbox", Sql("SELECT Folder FROM Items WHERE Title = 'open'"));
+            Assert.Equal("Inbox", Sql("SELECT Folder FROM Items WHERE Title = 'late'"));
         }
 
         [Fact]

@@ -36,7 +36,7 @@ namespace SelraNia.ArchiveService
                 service.OnStart(null);
                 // Timer callbacks run on background threads, so the console process must block
                 // forever to keep ticking.
-                System.Threading.Thread.Sleep(-1);
+                System.Threading.Thread.Sleep(Timeout.Infinite);
             }
             else
             {
